@@ -4,13 +4,25 @@ using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using System.Text.Json;
+using System.Collections.Concurrent;
 
-internal static class Program
+namespace WinBleMidiBridge;
+
+internal sealed class BridgeRuntime
 {
+    private readonly BlockingCollection<JsonElement> commands = new();
+    private readonly TaskCompletionSource stopped = new();
+
+    public void Enqueue(JsonElement command) => commands.Add(command);
+
+    public void RequestShutdown() => commands.CompleteAdding();
+
+    public Task ShutdownAsync() => stopped.Task;
+
     /// <summary>
-    /// Each command is awaited before the next line is read.
+    /// Each command is awaited before the next one is taken.
     /// </summary>
-    public static async Task Main()
+    public async Task RunAsync()
     {
 
         var bridge = new Bridge();
@@ -21,19 +33,12 @@ internal static class Program
             Protocol.WriteEvent(new { @event = "ready" });
 
             // コマンドを受け取るループ
-            while (true)
+            // The queue ends when standard input closes (RequestShutdown); the loop ends and the
+            // bridge is still disconnected below.
+            foreach (var root in commands.GetConsumingEnumerable())
             {
-                var line = Console.ReadLine();
-                // ReadLine returns null when standard input closes; the loop ends and the bridge
-                // is still disconnected below.
-                if (line == null) break;
-                if (string.IsNullOrWhiteSpace(line)) continue;
-
                 try
                 {
-                    using var doc = JsonDocument.Parse(line);
-                    var root = doc.RootElement;
-
                     string? cmd = Protocol.GetString(root, "cmd");
 
                     // A missing cmd is null and falls to the unknown-command error.
@@ -68,7 +73,7 @@ internal static class Program
                         case "exit":
                             await bridge.DisconnectAsync();
                             // Disconnect first, since returning skips the disconnect after the
-                            // loop; the finally block still disposes.
+                            // loop; the finally block still disposes and ends the process.
                             return;
 
                         default:
@@ -78,7 +83,8 @@ internal static class Program
                 }
                 catch (Exception ex)
                 {
-                    // Bad JSON or a failing command becomes an error event, and reading continues.
+                    // A command that is not an object or that fails becomes an error event, and
+                    // reading continues.
                     Protocol.WriteEvent(new { @event = "error", message = ex.Message });
                 }
             }
@@ -89,6 +95,9 @@ internal static class Program
         {
             // 念のためリーク防止
             bridge?.Dispose();
+            stopped.SetResult();
+            // After exit, standard input may still be open with Program.cs waiting on it.
+            if (!commands.IsAddingCompleted) Environment.Exit(0);
         }
     }
 }
