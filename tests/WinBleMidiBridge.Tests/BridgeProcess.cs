@@ -56,13 +56,15 @@ public sealed class BridgeProcess : IDisposable
 
     public static string? Text(JsonElement e, string name) => e.TryGetProperty(name, out var v) ? v.ToString() : null;
 
+    private static bool Matches(JsonElement e, string kind, string? id) => Kind(e) == kind && (id == null || Text(e, "id") == id);
+
     /// <summary>Reads events until one of this kind (and, if given, this id) comes; fails after the time-out.</summary>
     public JsonElement Expect(string kind, string? id = null, double seconds = 5)
     {
         var deadline = DateTime.UtcNow.AddSeconds(seconds);
         while (Next(deadline) is { } e)
         {
-            if (Kind(e) == kind && (id == null || Text(e, "id") == id)) return e;
+            if (Matches(e, kind, id)) return e;
         }
         throw new Xunit.Sdk.XunitException($"no {kind} {id} within {seconds} s; seen:\n{string.Join("\n", Seen)}");
     }
@@ -74,7 +76,7 @@ public sealed class BridgeProcess : IDisposable
         var found = new List<JsonElement>();
         while (Next(deadline) is { } e)
         {
-            if (Kind(e) == kind && (id == null || Text(e, "id") == id)) found.Add(e);
+            if (Matches(e, kind, id)) found.Add(e);
         }
         return found;
     }
