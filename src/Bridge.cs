@@ -71,6 +71,7 @@ internal sealed class Bridge : IDisposable
     private ulong? connectedAddress;
     private bool currentScanUnfiltered;
     private int watcherGeneration;
+    private readonly object watcherLock = new();
 
     public Bridge()
     {
@@ -96,47 +97,50 @@ internal sealed class Bridge : IDisposable
         next.Received += OnAdvertisementReceived;
         next.Stopped += (_, args) =>
         {
-            // StartScan and StopScan bump watcherGeneration before stopping a watcher, so Stopped
-            // events from a replaced or deliberately stopped watcher are dropped here. Only an
-            // unexpected stop of the current watcher gets through.
-            if (generation != watcherGeneration)
+            lock (watcherLock)
             {
-                return;
-            }
-
-            Protocol.WriteEvent(new
-            {
-                type = "scanStopped",
-                error = args.Error.ToString(),
-                unfiltered,
-                generation
-            });
-            // Any error other than RadioNotAvailable triggers an automatic restart. The
-            // replacement keeps the same generation, so its own later unexpected stop is handled
-            // here too.
-            if (args.Error != BluetoothError.Success && args.Error != BluetoothError.RadioNotAvailable)
-            {
-                try
+                // StartScan and StopScan bump watcherGeneration before stopping a watcher, so Stopped
+                // events from a replaced or deliberately stopped watcher are dropped here. Only an
+                // unexpected stop of the current watcher gets through.
+                if (generation != watcherGeneration)
                 {
-                    // Because the generation matched, the field still holds the watcher that just
-                    // stopped. Unhooking it keeps it from raising Received again.
-                    watcher.Received -= OnAdvertisementReceived;
-                }
-                catch
-                {
+                    return;
                 }
 
-                // Recreate the underlying scanner to avoid stopped->start race on the same instance.
-                watcher = CreateWatcher(currentScanUnfiltered, watcherGeneration);
-                watcher.Start();
                 Protocol.WriteEvent(new
                 {
-                    type = "scanStarted",
-                    unfiltered = currentScanUnfiltered,
-                    recovered = true,
-                    generation = watcherGeneration,
-                    serviceUuid = currentScanUnfiltered ? null : MidiServiceUuid.ToString()
+                    type = "scanStopped",
+                    error = args.Error.ToString(),
+                    unfiltered,
+                    generation
                 });
+                // Any error other than RadioNotAvailable triggers an automatic restart. The
+                // replacement keeps the same generation, so its own later unexpected stop is handled
+                // here too.
+                if (args.Error != BluetoothError.Success && args.Error != BluetoothError.RadioNotAvailable)
+                {
+                    try
+                    {
+                        // Because the generation matched, the field still holds the watcher that just
+                        // stopped. Unhooking it keeps it from raising Received again.
+                        watcher.Received -= OnAdvertisementReceived;
+                    }
+                    catch
+                    {
+                    }
+
+                    // Recreate the underlying scanner to avoid stopped->start race on the same instance.
+                    watcher = CreateWatcher(currentScanUnfiltered, watcherGeneration);
+                    watcher.Start();
+                    Protocol.WriteEvent(new
+                    {
+                        type = "scanStarted",
+                        unfiltered = currentScanUnfiltered,
+                        recovered = true,
+                        generation = watcherGeneration,
+                        serviceUuid = currentScanUnfiltered ? null : MidiServiceUuid.ToString()
+                    });
+                }
             }
         };
 
@@ -149,54 +153,60 @@ internal sealed class Bridge : IDisposable
 
     private void StartScan(bool unfiltered)
     {
-        currentScanUnfiltered = unfiltered;
-        // Bumping the generation first makes the old watcher's Stopped event, raised by the Stop
-        // below, look stale so it is ignored.
-        watcherGeneration++;
+        lock (watcherLock)
+        {
+            currentScanUnfiltered = unfiltered;
+            // Bumping the generation first makes the old watcher's Stopped event, raised by the Stop
+            // below, look stale so it is ignored.
+            watcherGeneration++;
 
-        var localGeneration = watcherGeneration;
-        var localWatcher = watcher;
-        try
-        {
-            localWatcher.Stop();
-        }
-        catch
-        {
-        }
+            var localGeneration = watcherGeneration;
+            var localWatcher = watcher;
+            try
+            {
+                localWatcher.Stop();
+            }
+            catch
+            {
+            }
 
-        try
-        {
-            localWatcher.Received -= OnAdvertisementReceived;
-        }
-        catch
-        {
-        }
+            try
+            {
+                localWatcher.Received -= OnAdvertisementReceived;
+            }
+            catch
+            {
+            }
 
-        // A fresh watcher is built per scan rather than restarting the old instance. It captures
-        // localGeneration for its Stopped check.
-        watcher = CreateWatcher(unfiltered, localGeneration);
+            // A fresh watcher is built per scan rather than restarting the old instance. It captures
+            // localGeneration for its Stopped check.
+            watcher = CreateWatcher(unfiltered, localGeneration);
 
-        // Entries from the previous scan are dropped silently, with no deviceLost events for them.
-        devices.Clear();
-        nameResolveInFlight.Clear();
-        watcher.Start();
-        Protocol.WriteEvent(new
-        {
-            type = "scanStarted",
-            unfiltered,
-            generation = localGeneration,
-            serviceUuid = unfiltered ? null : MidiServiceUuid.ToString()
-        });
+            // Entries from the previous scan are dropped silently, with no deviceLost events for them.
+            devices.Clear();
+            nameResolveInFlight.Clear();
+            watcher.Start();
+            Protocol.WriteEvent(new
+            {
+                type = "scanStarted",
+                unfiltered,
+                generation = localGeneration,
+                serviceUuid = unfiltered ? null : MidiServiceUuid.ToString()
+            });
+        }
     }
 
     public void StopScan()
     {
-        watcherGeneration++;
-        var localGeneration = watcherGeneration;
-        // The watcher instance is kept. Because the generation was already bumped, its Stopped
-        // event is ignored and this method reports the stop itself.
-        watcher.Stop();
-        Protocol.WriteEvent(new { type = "scanStopped", error = (string?)null, unfiltered = currentScanUnfiltered, generation = localGeneration });
+        lock (watcherLock)
+        {
+            watcherGeneration++;
+            var localGeneration = watcherGeneration;
+            // The watcher instance is kept. Because the generation was already bumped, its Stopped
+            // event is ignored and this method reports the stop itself.
+            watcher.Stop();
+            Protocol.WriteEvent(new { type = "scanStopped", error = (string?)null, unfiltered = currentScanUnfiltered, generation = localGeneration });
+        }
     }
 
 
@@ -425,7 +435,7 @@ internal sealed class Bridge : IDisposable
 
     private void OnMidiValueChanged(GattCharacteristic unused, GattValueChangedEventArgs args)
     {
-        var reader = DataReader.FromBuffer(args.CharacteristicValue);
+        using var reader = DataReader.FromBuffer(args.CharacteristicValue);
         var bytes = new byte[args.CharacteristicValue.Length];
         reader.ReadBytes(bytes);
 

@@ -29,7 +29,7 @@ namespace Windows.Storage.Streams
         public void Dispose() { }
     }
 
-    public sealed class DataReader
+    public sealed class DataReader : IDisposable
     {
         private readonly byte[] bytes;
         private int position;
@@ -43,6 +43,8 @@ namespace Windows.Storage.Streams
             Array.Copy(bytes, position, value, 0, value.Length);
             position += value.Length;
         }
+
+        public void Dispose() { }
     }
 }
 
