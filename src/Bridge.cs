@@ -370,11 +370,11 @@ internal sealed class Bridge : IDisposable
         // Reported per packet so that an unfiltered scan can still tell MIDI devices apart.
         var advertisesMidiService = args.Advertisement.ServiceUuids.Contains(MidiServiceUuid);
 
-        var media = PublishDeviceFound(address, localName, rssi, advertisesMidiService, "advertisement");
+        var found = PublishDeviceFound(address, localName, rssi, advertisesMidiService, "advertisement");
 
         // TryAdd allows only one name lookup per address at a time. The finally block frees the
         // slot so a failed or empty lookup can be retried on the next advertisement.
-        if (!media.HasName && nameResolveInFlight.TryAdd(address, 0))
+        if (!found.HasName && nameResolveInFlight.TryAdd(address, 0))
         {
             _ = Task.Run(async () =>
             {
@@ -412,7 +412,7 @@ internal sealed class Bridge : IDisposable
 
     private BleDevice PublishDeviceFound(ulong address, string localName, short rssi, bool advertisesMidiService, string source)
     {
-        var media = devices.AddOrUpdate(
+        var found = devices.AddOrUpdate(
             address,
             _ => new BleDevice(address, localName, rssi, advertisesMidiService),
             (_, existing) => existing.Update(localName, rssi, advertisesMidiService));
@@ -421,16 +421,16 @@ internal sealed class Bridge : IDisposable
         {
             type = "deviceFound",
             id = address.ToString("X"),
-            name = media.Name,
-            hasName = media.HasName,
-            rssi = media.Rssi,
-            lastSeenUnixMs = media.LastSeenUnixMs,
-            advertisesMidiService = media.AdvertisesMidiService,
+            name = found.Name,
+            hasName = found.HasName,
+            rssi = found.Rssi,
+            lastSeenUnixMs = found.LastSeenUnixMs,
+            advertisesMidiService = found.AdvertisesMidiService,
             unfiltered = currentScanUnfiltered,
             source
         });
 
-        return media;
+        return found;
     }
 
     private void OnMidiValueChanged(GattCharacteristic unused, GattValueChangedEventArgs args)
