@@ -273,8 +273,7 @@ internal sealed class Bridge : IDisposable
             return;
         }
 
-        var connectedName = connectedDevice.Name;
-        Protocol.WriteEvent(new { type = "connected", id, name = connectedName });
+        Protocol.WriteEvent(new { type = "connected", id, name = connectedDevice.Name });
     }
 
     public async Task DisconnectAsync()
@@ -439,12 +438,11 @@ internal sealed class Bridge : IDisposable
         var bytes = new byte[args.CharacteristicValue.Length];
         reader.ReadBytes(bytes);
 
-        var base64 = Convert.ToBase64String(bytes);
         Protocol.WriteEvent(new
         {
             type = "midiData",
             id = connectedAddress?.ToString("X"),
-            data = base64
+            data = Convert.ToBase64String(bytes)
         });
     }
 

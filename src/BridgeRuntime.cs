@@ -94,7 +94,7 @@ internal sealed class BridgeRuntime
         finally
         {
             // 念のためリーク防止
-            bridge?.Dispose();
+            bridge.Dispose();
             stopped.SetResult();
             // After exit, standard input may still be open with Program.cs waiting on it.
             if (!commands.IsAddingCompleted) Environment.Exit(0);
