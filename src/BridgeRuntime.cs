@@ -1,8 +1,3 @@
-using System;
-using System.Threading.Tasks;
-using Windows.Devices.Bluetooth;
-using Windows.Devices.Bluetooth.Advertisement;
-using Windows.Devices.Bluetooth.GenericAttributeProfile;
 using System.Text.Json;
 using System.Collections.Concurrent;
 

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using System.Runtime.InteropServices;
 
 internal static class Protocol {
     /// <summary>
